@@ -1115,6 +1115,14 @@ namespace BraroRia
         /// <param name="win"> 窗口 </param>
         public async Task CountdownInTitleAsync(Window win)
         {
+            // Counts down in the title, one step a second, then closes the window.
+            string title = win.Title;
+            for (int i = 60; i > 0; i--)
+            {
+                win.Title = string.Format("{0}  {1} s", title, i);
+                await Task.Delay(1000);
+            }
+            win.Close();
         }
 
         /// <summary>
