@@ -55,7 +55,7 @@ namespace BraroRia
         private UInt32 Cur_Dev_Index;                       //当前设备索引
         private UInt32 Cur_DeviceNum;                       //当前设备数量
         private Boolean Y_meet;                             //手动曝光仅开启一次:杜绝混杂Auto-Expose曝光
-        private Boolean IS_flowing;                         //判断曝光条件成立位置
+        private volatile Boolean IS_flowing;                //判断曝光条件成立位置
         /// <summary>
         /// One firmware image is 0x100000 bytes, read as 256 pieces of 4 KB.
         /// </summary>
@@ -1236,7 +1236,7 @@ namespace BraroRia
                             // Tables are written right after each mode. R/GR/GB/B_Lens_Table and
                             // GRGB_Table are shared fields that the next mode's calculation
                             // overwrites.
-                            Nori_Xvision_CorrData_Write_Flash(Cur_Dev_Index, mode);
+                            Nori_ret |= Nori_Xvision_CorrData_Write_Flash(Cur_Dev_Index, mode);
                             if (Nori_ret != 0)
                             {
                                 Nori_Xvision_MessageBox("写入数据失败!");
