@@ -29,7 +29,7 @@ namespace BraroRia
         {
             try
             {
-                var client = new NamedPipeClientStream(".", "YourAppExitPipe", PipeDirection.Out);
+                using var client = new NamedPipeClientStream(".", "YourAppExitPipe", PipeDirection.Out);
                 // 旧プロセスへ接続して終了指示を送る（短めタイムアウト）
                 client.Connect(300);
             }

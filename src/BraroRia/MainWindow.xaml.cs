@@ -56,6 +56,7 @@ namespace BraroRia
         private UInt32 Cur_DeviceNum;                       //当前设备数量
         private Boolean Y_meet;                             //手动曝光仅开启一次:杜绝混杂Auto-Expose曝光
         private volatile Boolean IS_flowing;                //判断曝光条件成立位置
+        private volatile Boolean IS_LSC_Done;               //当前Mode已算出LSC表
         /// <summary>
         /// One firmware image is 0x100000 bytes, read as 256 pieces of 4 KB.
         /// </summary>
@@ -291,6 +292,7 @@ namespace BraroRia
                 FRAME_BUFFER_OUT Preview_Buffer;
                 // Per-frame timeout in ms, ceil(1000 / fps). Example: 30 fps gives 34.
                 uint Delay= (uint)Math.Ceiling(1000.0f / Preview_Info.f_Fps);
+                UInt32 Fail_Count = 0;
                 while (true)
                 {
                     UInt32 ret = Nori_Xvision_GetFrameBuff(Dev_Index, out pdata, Delay);
@@ -302,8 +304,14 @@ namespace BraroRia
                         // freed after its bytes are copied out.
                         if (Preview_Buffer.u_FrameNum >= 50) // 前50帧可能有问题，丢弃
                             break;
+                        Nori_Xvision_FreeFrameBuff(Dev_Index, pdata);
                     }
-                    Nori_Xvision_FreeFrameBuff(Dev_Index, pdata);
+                    // A failed call hands out no frame. After 300 failed waits (10 s at 30 fps)
+                    // nothing is stored; the caller's next call stops the stream.
+                    else if (++Fail_Count >= 300)
+                    {
+                        return Nori_ret | ret;
+                    }
                 }
                 Console.WriteLine(string.Format("帧宽高: {0}x{1}", Preview_Info.u_Width, Preview_Info.u_Height));
                 Console.WriteLine(string.Format("帧率: {0}", Preview_Info.f_Fps));
@@ -614,7 +622,7 @@ namespace BraroRia
                             UInt16 width = (UInt16)((flash_data[j + 17] << 8) | flash_data[j + 18]);
                             UInt16 height = (UInt16)((flash_data[j + 19] << 8) | flash_data[j + 20]);
 
-                            if (!modeList.Exists(t => t == P_SensorMode))                   //mode去重
+                            if (P_SensorMode < wh.Length / 2 && !modeList.Exists(t => t == P_SensorMode))  //mode去重
                             {
                                 modeList.Add(P_SensorMode);
                             }
@@ -708,7 +716,7 @@ namespace BraroRia
                             UInt16 width  = (UInt16)(flash_data[j + FLASH_OFFSET_AD + FLASH_LEN] | (flash_data[j+(FLASH_OFFSET_AD+1) +FLASH_LEN] << 8));
                             UInt16 height = (UInt16)(flash_data[j + (FLASH_OFFSET_AD+2) + FLASH_LEN] | (flash_data[j + (FLASH_OFFSET_AD+3) + FLASH_LEN] << 8));
 
-                            if (!modeList.Exists(t => t == P_SensorMode))                   //mode去重
+                            if (P_SensorMode < wh.Length / 2 && !modeList.Exists(t => t == P_SensorMode))  //mode去重
                             {
                                 modeList.Add(P_SensorMode);
                             }
@@ -877,7 +885,7 @@ namespace BraroRia
             {
                 case "Gen56":
                     Nori_ret = Nori_Xvision_Reset(Dev_Index);                                   //软复位
-                    if (Nori_ret >= 0)
+                    if ((Int32)Nori_ret >= 0)
                         Nori_ret = 0;
                     break;
                 case "Gen60":
@@ -1194,7 +1202,7 @@ namespace BraroRia
                     AddLog(string.Format("Mode Number {0}", Mode_WH_List.Count));
                     if (Mode_WH_List.Count > 0)
                     {
-                        Lsc_DataItem = new DataItem[Mode_WH_List.Count];
+                        Lsc_DataItem = new DataItem[Mode_WH_List.Last().P_SensorMode + 1];
                     }
                     foreach (var (mode, w, h) in Mode_WH_List)
                     {
@@ -1211,8 +1219,8 @@ namespace BraroRia
                             // wait after shutter changes.
                             Frame_Delay = (int)Math.Ceiling(1000.0f/ Preview_Info.f_Fps);
                             Cur_Mode = mode;
-                            // Lsc_DataItem has one slot per listed mode but is indexed by the mode
-                            // value. So mode values must run from 0 to Count-1.
+                            // Lsc_DataItem is indexed by the mode value and runs up to the largest
+                            // listed mode.
                             Lsc_DataItem[mode].Mode = mode;
                             Lsc_DataItem[mode].Video_Info = Preview_Info;
                             Console.WriteLine("{0} 0x{1:x} {2} {3}", mode, Preview_Info.u_Format, Preview_Info.u_Width, Preview_Info.u_Height);
@@ -1220,6 +1228,7 @@ namespace BraroRia
                             // Reset before starting the stream so the callback begins a fresh
                             // exposure search. Max_Count restarts at 0 for each mode.
                             IS_flowing = true;
+                            IS_LSC_Done = false;
                             Max_Count = 0;
                             Matc_Count++;
                             Nori_ret |= Nori_Xvision_Video_Streaming_Operation(Cur_Dev_Index, true, Preview_Info);
@@ -1228,11 +1237,17 @@ namespace BraroRia
                                 Nori_Xvision_MessageBox("开启预览失败!");
                                 return;
                             }
-                            // Blocks this thread until the video callback clears IS_flowing. That
-                            // happens either after the LSC tables were computed or after the
-                            // fourth exposure-limit hit.
-                            while (IS_flowing) { } //不满足亮度条件则继续调曝光直到最大曝光次数.
+                            // Waits on this thread until the video callback clears IS_flowing. That
+                            // happens after the LSC tables were computed, after the fourth
+                            // exposure-limit hit, or after a library failure in the callback.
+                            while (IS_flowing) { Thread.Sleep(10); } //不满足亮度条件则继续调曝光直到最大曝光次数.
                             Nori_Xvision_Video_Streaming_Operation(Cur_Dev_Index, false);
+                            // A mode whose tables were not computed writes nothing, so its slot
+                            // keeps what it held.
+                            if (!IS_LSC_Done)
+                            {
+                                continue;
+                            }
                             // Tables are written right after each mode. R/GR/GB/B_Lens_Table and
                             // GRGB_Table are shared fields that the next mode's calculation
                             // overwrites.
@@ -1380,6 +1395,7 @@ namespace BraroRia
                             // The raw frame in pdata is handed to the LSC calculation only while
                             // the callback runs.
                             Nori_ret |= Nori_Xvision_LSC_Operation(Dev_Index, pdata, (UInt32)width, (UInt32)height);                                //启动逻辑
+                            IS_LSC_Done = true;
                             IS_flowing = false;
                             Console.WriteLine("亮度条件满足,不再调节");
                         }
@@ -1390,11 +1406,13 @@ namespace BraroRia
                         // A shutter readback of 0 is treated as 10000, the value set by the
                         // one-time manual exposure above.
                         if(pValue==0) pValue = 10000;
-                        if (Yvalue > 700)
+                        // Up x2, down x2/3: a linear response then reaches the range instead of
+                        // swinging between two values such as 380 and 760.
+                        if (Yvalue >= 700)
                         {
-                            Set_Yvalue = pValue / 2;
+                            Set_Yvalue = pValue * 2 / 3;
                         }
-                        else if (Yvalue < 400)
+                        else if (Yvalue <= 400)
                         {
                             // Doubling from 10000 reaches the limit after 18 steps: 10000 * 2^18 =
                             // 2621440000, which is at least 2147483647.
@@ -1406,7 +1424,7 @@ namespace BraroRia
                             {
                                 // Max_Count is tested before it is incremented. Limit hits 1 to 3
                                 // only count up, and the fourth hit clears IS_flowing without
-                                // computing LSC tables for this mode.
+                                // computing LSC tables for this mode, so none are written.
                                 if (Max_Count >= 3) 
                                 {
                                     AddLog(string.Format("亮度条件不满足 {0} x {1}", width, height));
@@ -1441,12 +1459,14 @@ namespace BraroRia
                     break;
             }
 
-            // Any failure reported by the library in this callback stops streaming. The callback
-            // itself always returns 0.
+            // Any failure reported by the library in this callback stops streaming and ends the
+            // mode without writing its tables. The callback itself always returns 0.
             if (Nori_ret != 0)
             {
                 Nori_Xvision_MessageBox("视频操作不支持!");
                 Nori_Xvision_Video_Streaming_Operation(Cur_Dev_Index, false);
+                IS_LSC_Done = false;
+                IS_flowing = false;
             }
 
             return 0;
