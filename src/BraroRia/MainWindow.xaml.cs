@@ -622,10 +622,6 @@ namespace BraroRia
                             UInt16 width = (UInt16)((flash_data[j + 17] << 8) | flash_data[j + 18]);
                             UInt16 height = (UInt16)((flash_data[j + 19] << 8) | flash_data[j + 20]);
 
-                            if (P_SensorMode < wh.Length / 2 && !modeList.Exists(t => t == P_SensorMode))  //mode去重
-                            {
-                                modeList.Add(P_SensorMode);
-                            }
                             // wh has Pack_Num rows, one per possible mode value, and wh.Length / 2
                             // equals Pack_Num.
                             if (P_SensorMode >= wh.Length / 2)
@@ -634,6 +630,11 @@ namespace BraroRia
                             }
                             else
                             {
+                                // Only modes that the table holds are listed.
+                                if (!modeList.Exists(t => t == P_SensorMode))               //mode去重
+                                {
+                                    modeList.Add(P_SensorMode);
+                                }
                                 // Keeps the largest area per mode. Because the comparison is
                                 // strict, an equal area from a later entry replaces the earlier
                                 // one.
@@ -716,16 +717,17 @@ namespace BraroRia
                             UInt16 width  = (UInt16)(flash_data[j + FLASH_OFFSET_AD + FLASH_LEN] | (flash_data[j+(FLASH_OFFSET_AD+1) +FLASH_LEN] << 8));
                             UInt16 height = (UInt16)(flash_data[j + (FLASH_OFFSET_AD+2) + FLASH_LEN] | (flash_data[j + (FLASH_OFFSET_AD+3) + FLASH_LEN] << 8));
 
-                            if (P_SensorMode < wh.Length / 2 && !modeList.Exists(t => t == P_SensorMode))  //mode去重
-                            {
-                                modeList.Add(P_SensorMode);
-                            }
                             if (P_SensorMode >= wh.Length / 2)
                             {
                                 MessageBox.Show("Mode索引有误", "错误");
                             }
                             else
                             {
+                                // Only modes that the table holds are listed.
+                                if (!modeList.Exists(t => t == P_SensorMode))               //mode去重
+                                {
+                                    modeList.Add(P_SensorMode);
+                                }
                                 if (wh[P_SensorMode, 0] * wh[P_SensorMode, 1] > width * height) //同质mode取最大值
                                 {
                                     wh[P_SensorMode, 0] = wh[P_SensorMode, 0];
