@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Threading;
 using System.IO.Pipes;
-using MessageBox = System.Windows.MessageBox;
 
 namespace BraroRia
 {

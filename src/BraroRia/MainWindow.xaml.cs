@@ -3,9 +3,7 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using System.Collections.Generic;
@@ -17,9 +15,7 @@ using TOTAL_CAMERA_API;
 using static TOTAL_CAMERA_API.PRINEBEX_CAMERA_API;
 using static TOTAL_CAMERA_API.PRINEBEX_CAMERA_LSC_API;
 using System.IO.MemoryMappedFiles;
-using System.Windows.Media.Media3D;
 using System.Globalization;
-using System.IO.Ports;
 
 namespace BraroRia
 {
@@ -180,7 +176,7 @@ namespace BraroRia
                 // b) 文本  
                 var fmt = new FormattedText(
                              text,
-                             System.Globalization.CultureInfo.CurrentCulture,
+                             CultureInfo.CurrentCulture,
                              FlowDirection.LeftToRight,
                              new Typeface("Segoe UI"),
                              36,
@@ -975,7 +971,7 @@ namespace BraroRia
                         // uninitialised.
                         for (int i = 0; i < 20; i++)
                         {
-                            System.Threading.Thread.Sleep(1000);
+                            Thread.Sleep(1000);
                             Nori_ret |= Nori_Xvision_Init(0x0101, ref DeviceNum);
                             Console.WriteLine("线程输出, Nori_ret = {0} DeviceNum = {1}", Nori_ret, DeviceNum);
                             if (DeviceNum == Cur_DeviceNum)
@@ -1104,7 +1100,7 @@ namespace BraroRia
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void Nori_Xvision_Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void Nori_Xvision_Window_Closing(object sender, CancelEventArgs e)
         {
             Console.WriteLine("窗口即将关闭");
             try
@@ -1439,12 +1435,12 @@ namespace BraroRia
                         Nori_ret |= Nori_Xvision_SetSensorShutter(Dev_Index, Set_Yvalue);
                         // Each shutter change waits two frame intervals before the callback
                         // returns. At 30 fps Frame_Delay is 34 ms, so the wait is 68 ms.
-                        System.Threading.Thread.Sleep(Frame_Delay * 2);
+                        Thread.Sleep(Frame_Delay * 2);
                         Console.WriteLine("Nori_ret = {0} pValue = {1}  Yval = {2}  Set_Yvalue = {3}", Nori_ret, pValue, Yvalue, Set_Yvalue);
                     }
                     
                     // 切到 UI 线程
-                    Speedy.Delegate_UI_Thread_async_Updates(this.Dispatcher, System.Windows.Threading.DispatcherPriority.Render, () =>
+                    Speedy.Delegate_UI_Thread_async_Updates(this.Dispatcher, DispatcherPriority.Render, () =>
                     {
                         if (Frame_bitmap == null || Frame_bitmap.PixelWidth != width || Frame_bitmap.PixelHeight != height)
                         {

@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Threading;
-using TOTAL_CAMERA_API;
 
 namespace TOTAL_CAMERA_API
 {
