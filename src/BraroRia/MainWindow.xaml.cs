@@ -362,7 +362,6 @@ namespace BraroRia
         {
             UInt32 Nori_ret = 0;
             UInt32 pitchBytes = 0;
-            UInt32 bayerRG_Corner = 0;
             UInt32 Per_Block_Stride = 0;
             SENSOR_RAW_INFO SensorRawInfo = new SENSOR_RAW_INFO();
             Nori_ret |= Nori_Xvision_GetSensorRawInfo(Dev_Index, ref SensorRawInfo);                                            //获取Sensor 通道模式
@@ -380,15 +379,6 @@ namespace BraroRia
             }
             Console.WriteLine("Nori_ret |=  {0}", Nori_ret);
 
-            UInt32 Bit_Depth = 0;
-            switch (SensorRawInfo.raw_depth)
-            {
-                case E_SENSOR_DEPTH.BAYER_8bit: Bit_Depth = 8; break;
-                case E_SENSOR_DEPTH.BAYER_10bit: Bit_Depth = 10; break;
-                case E_SENSOR_DEPTH.BAYER_12bit: Bit_Depth = 12; break;
-                case E_SENSOR_DEPTH.BAYER_14bit: Bit_Depth = 14; break;
-                case E_SENSOR_DEPTH.BAYER_16bit: Bit_Depth = 16; break;
-            }
             // The register value is divided by 4 before use. The video callback passes pitchBytes
             // / 4 to Nori_Xvision_RawToBGR24 too, so both uses see the same value. Example: 0x1400
             // becomes 0x500.
@@ -588,7 +578,6 @@ namespace BraroRia
         /// <returns></returns>
         public List<(byte P_SensorMode, UInt16 Width, UInt16 Height)> Nori_Xvision_Read_Modes_General(UInt32 Dev_Index)
         {
-            UInt32 Nori_ret = 0;
             UInt32 Pack_Num = 0;
             UInt32 Addr_Start = 0;
             UInt32 Offset_Nbt = 0;
@@ -746,7 +735,6 @@ namespace BraroRia
             }
             // Tuples sort by mode first, so the result is in ascending mode order.
             modeWHList.Sort();
-            flash_data = null;
 
             return modeWHList;
         }
@@ -957,7 +945,6 @@ namespace BraroRia
             {
                 var inst = (System.Management.ManagementBaseObject)e.NewEvent["TargetInstance"];
                 var name = inst["Name"]?.ToString();
-                var dev = inst["DeviceID"]?.ToString();
                 if (name != null)
                 {
                     Console.WriteLine("相机插入: " + name);
@@ -1179,7 +1166,6 @@ namespace BraroRia
                 {
                     Nori_ret |= Nori_Xvision_GetVersion(Cur_Dev_Index, ref Dev_Version);           //获取设备名称
                     Nori_ret |= Nori_Xvision_GetDeviceInfo(Cur_Dev_Index, ref Dev_Info);           //获取设备信息
-                    string DType = Speedy.GetString(Dev_Version.DeviceType);                       //转字符串
                     Nori_ret |= Nori_Xvision_Read_FW_9910(Cur_Dev_Index);                          //获取FW
                     // Nori_ret accumulates failures with OR. Any failure so far, including the
                     // Gen60 firmware read, ends the flow before a mode is calibrated.
@@ -1479,7 +1465,6 @@ namespace BraroRia
                 {
                     return;
                 }
-                string ModeText = radio.Content.ToString();
                 byte[] Src_Data = null;
                 byte[] Des_Data = null;
                 uint w = 0;
