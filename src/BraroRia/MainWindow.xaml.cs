@@ -361,11 +361,11 @@ namespace BraroRia
         public UInt32 Nori_Xvision_LSC_Operation(UInt32 Dev_Index,IntPtr pdata, UInt32 Width, UInt32 Height)
         {
             UInt32 Nori_ret = 0;
-            UInt32 pitchBytes = 0;
+            UInt32 Black_Level = 0;
             UInt32 Per_Block_Stride = 0;
             SENSOR_RAW_INFO SensorRawInfo = new SENSOR_RAW_INFO();
             Nori_ret |= Nori_Xvision_GetSensorRawInfo(Dev_Index, ref SensorRawInfo);                                            //获取Sensor 通道模式
-            Nori_ret |= Nori_Xvision_Read_ISP_Register32(Dev_Index, 0x9001a6a4, ref pitchBytes);                                //获取RAW_Data Str
+            Nori_ret |= Nori_Xvision_Read_ISP_Register32(Dev_Index, 0x9001a6a4, ref Black_Level);                               //获取黑电平
             Nori_ret |= Nori_Xvision_Read_ISP_Register32(Dev_Index, 0x9001a6be, ref Per_Block_Stride);                          //获取块分布类型
             // Only bit 4 (0x10) of the register matters: clear selects a block stride of 64, set
             // selects 128. The raw register value is not kept.
@@ -379,16 +379,16 @@ namespace BraroRia
             }
             Console.WriteLine("Nori_ret |=  {0}", Nori_ret);
 
-            // The register value is divided by 4 before use. The video callback passes pitchBytes
-            // / 4 to Nori_Xvision_RawToBGR24 too, so both uses see the same value. Example: 0x1400
-            // becomes 0x500.
-            pitchBytes = pitchBytes / 4;
-            Console.WriteLine("{0} {1} {2} {3} {4} {5}", Width, Height, pitchBytes, (byte)SensorRawInfo.raw_color_coding, Per_Block_Stride, (UInt32)SensorRawInfo.raw_depth);
-            AddLog(string.Format("calculate: {0}, {1}, {2}, {3}, {4}, {5}", Width, Height, pitchBytes, (byte)SensorRawInfo.raw_color_coding, Per_Block_Stride, (UInt32)SensorRawInfo.raw_depth));
+            // The register value is divided by 4 before use. The video callback passes Black_Level
+            // / 4 to Nori_Xvision_RawToBGR24 too, so both uses see the same value. Example: 0x100
+            // becomes 0x40.
+            Black_Level = Black_Level / 4;
+            Console.WriteLine("{0} {1} {2} {3} {4} {5}", Width, Height, Black_Level, (byte)SensorRawInfo.raw_color_coding, Per_Block_Stride, (UInt32)SensorRawInfo.raw_depth);
+            AddLog(string.Format("calculate: {0}, {1}, {2}, {3}, {4}, {5}", Width, Height, Black_Level, (byte)SensorRawInfo.raw_color_coding, Per_Block_Stride, (UInt32)SensorRawInfo.raw_depth));
 
-            // All four channels get the same pitch and block stride, with gains of 1.0. The last
-            // two arguments give the 24 x 32 grid that fills the 768-entry tables.
-            PRINEBEX_Camera_LSC_Init(Width, Height,pitchBytes, pitchBytes, pitchBytes, pitchBytes,
+            // All four channels get the same black level and block stride, with gains of 1.0.
+            // The last two arguments give the 24 x 32 grid that fills the 768-entry tables.
+            PRINEBEX_Camera_LSC_Init(Width, Height,Black_Level, Black_Level, Black_Level, Black_Level,
                                 (byte)SensorRawInfo.raw_color_coding, Per_Block_Stride, Per_Block_Stride, Per_Block_Stride, Per_Block_Stride,
                                 SensorRawInfo.raw_depth, 1.0, 1.0, 1.0, 1.0, 24, 32);                                               // LSC初始化函数
             PRINEBEX_Camera_LSC_Set_RawData_U16(pdata);                                                                                 // LSC设置图像数据
@@ -1359,11 +1359,11 @@ namespace BraroRia
                     GCHandle handle = GCHandle.Alloc(Frame_Buffer, GCHandleType.Pinned);
                     IntPtr fram = handle.AddrOfPinnedObject();
 
-                    UInt32 pitchBytes = 0;
+                    UInt32 Black_Level = 0;
                     SENSOR_RAW_INFO SensorRawInfo = new SENSOR_RAW_INFO();
                     Nori_ret |= Nori_Xvision_GetSensorRawInfo(Dev_Index, ref SensorRawInfo);                //获取Sensor 通道模式
-                    Nori_ret |= Nori_Xvision_Read_ISP_Register32(Dev_Index, 0x9001a6a4, ref pitchBytes);    //获取RAW_Data Str
-                    Nori_Xvision_RawToBGR24(pdata, (UInt32)width, (UInt32)height,fram, SensorRawInfo, (pitchBytes / 4));
+                    Nori_ret |= Nori_Xvision_Read_ISP_Register32(Dev_Index, 0x9001a6a4, ref Black_Level);   //获取黑电平
+                    Nori_Xvision_RawToBGR24(pdata, (UInt32)width, (UInt32)height,fram, SensorRawInfo, (Black_Level / 4));
 
                     handle.Free(); // 释放内存
                     UInt32 pValue = 0;
