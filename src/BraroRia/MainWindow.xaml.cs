@@ -393,8 +393,8 @@ namespace BraroRia
                                 SensorRawInfo.raw_depth, 1.0, 1.0, 1.0, 1.0, 24, 32);                                               // LSC初始化函数
             PRINEBEX_Camera_LSC_Set_RawData_U16(pdata);                                                                                 // LSC设置图像数据
 
-            IntPtr gr_matrix = IntPtr.Zero;                                                                                         // 存放顺序GR       每像素8bit
             IntPtr r_matrix = IntPtr.Zero;                                                                                          // 存放顺序R        每像素8bit
+            IntPtr gr_matrix = IntPtr.Zero;                                                                                         // 存放顺序GR       每像素8bit
             IntPtr gb_matrix = IntPtr.Zero;                                                                                         // 存放顺序GB       每像素8bit
             IntPtr b_matrix = IntPtr.Zero;                                                                                          // 存放顺序B        每像素8bit
 
@@ -403,12 +403,12 @@ namespace BraroRia
             GCHandle pinned_GB_Lens_Table = GCHandle.Alloc(GB_Lens_Table, GCHandleType.Pinned);
             GCHandle pinned_B_Lens_Table = GCHandle.Alloc(B_Lens_Table, GCHandleType.Pinned);
             {
-                gr_matrix = pinned_R_Lens_Table.AddrOfPinnedObject();
-                r_matrix = pinned_GR_Lens_Table.AddrOfPinnedObject();
+                r_matrix = pinned_R_Lens_Table.AddrOfPinnedObject();
+                gr_matrix = pinned_GR_Lens_Table.AddrOfPinnedObject();
                 gb_matrix = pinned_GB_Lens_Table.AddrOfPinnedObject();
                 b_matrix = pinned_B_Lens_Table.AddrOfPinnedObject();
 
-                PRINEBEX_Camera_LSC_Calculate(gr_matrix, r_matrix, gb_matrix, b_matrix);                                        // LSC计算函数
+                PRINEBEX_Camera_LSC_Calculate(r_matrix, gr_matrix, gb_matrix, b_matrix);                                        // LSC计算函数
                 for (int i = 0; i < 768; i++)
                 {
                     // Packs the four 8-bit gains of one grid cell as GR in bits 31..24, R in
