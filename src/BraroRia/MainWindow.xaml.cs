@@ -34,7 +34,7 @@ namespace BraroRia
         private int Frame_Delay;                            //帧率.
         private UInt32 Cur_Mode;                            //Mode索引.
         private UInt32 Max_Count;                           //曝光次数.
-        private UInt32 Matc_Count;                          //Mode匹配分辨率数.
+        private UInt32 Match_Count;                         //Mode匹配分辨率数.
 
         /// <summary>
         /// Indexed by mode value; the entry at index n holds mode n.
@@ -50,7 +50,7 @@ namespace BraroRia
 
         private UInt32 Cur_Dev_Index;                       //当前设备索引
         private UInt32 Cur_DeviceNum;                       //当前设备数量
-        private Boolean Y_meet;                             //手动曝光仅开启一次:杜绝混杂Auto-Expose曝光
+        private Boolean Manual_Exposure_Set;                //手动曝光仅开启一次:杜绝混杂Auto-Expose曝光
         private volatile Boolean IS_flowing;                //判断曝光条件成立位置
         private volatile Boolean IS_LSC_Done;               //当前Mode已算出LSC表
         /// <summary>
@@ -82,15 +82,15 @@ namespace BraroRia
 
             Cur_Mode = 0;
             Max_Count = 0;
-            Matc_Count = 0;
+            Match_Count = 0;
 
             Lsc_DataItem = null;
             Cur_Dev_Index = 0;
             Cur_DeviceNum = 0;
-            Y_meet = false;
+            Manual_Exposure_Set = false;
             IS_flowing = true;
             Device_FW_Data_IC9910 = null;
-            TextBlock_=null;
+            Log_Prefix=null;
             insertWatcher = null;
             removeWatcher =null;
 
@@ -143,17 +143,17 @@ namespace BraroRia
             });
         }
 
-        private string TextBlock_=null;
+        private string Log_Prefix=null;
         private void AddLog(string text,bool IS_Clear=false)
         {
             // 切到 UI 线程
             Speedy.Delegate_UI_Thread_Updates(this.Dispatcher, () =>
             {
-                // IS_Clear replaces the whole log with the saved TextBlock_ text followed by the
+                // IS_Clear replaces the whole log with the saved Log_Prefix text followed by the
                 // new line.
                 if (IS_Clear)
                 {
-                    text= TextBlock_ + text;
+                    text= Log_Prefix + text;
                     LogTextBox.Clear();
                 }
                 LogTextBox.AppendText(text + "\n");
@@ -213,8 +213,8 @@ namespace BraroRia
             // 分配GCHandle来固定数据的内存位置，避免GC移动数据
             GCHandle handle = GCHandle.Alloc(flash_data, GCHandleType.Pinned);
             // 从Pinned类型的GCHandle获取指针
-            IntPtr flashda = handle.AddrOfPinnedObject();
-            UInt32 Nori_ret = Nori_Xvision_Flash_Read_Api(Dev_Index, iPieceIndex, flashda);
+            IntPtr flash = handle.AddrOfPinnedObject();
+            UInt32 Nori_ret = Nori_Xvision_Flash_Read_Api(Dev_Index, iPieceIndex, flash);
             // 释放固定的handle
             handle.Free();
 
@@ -490,7 +490,7 @@ namespace BraroRia
                             // Example: after piece 127 the progress is 128 / 256 * 100 = 50.00%.
                             float progress = (float)(addr+1)/ (float)(FLASH_LENGTH_IC9910 / FLASH_LENGTH) *100 ;
                             Console.WriteLine("{0}",progress);
-                            // IS_Clear rebuilds the log from the saved TextBlock_ text, so the log
+                            // IS_Clear rebuilds the log from the saved Log_Prefix text, so the log
                             // shows one progress line instead of 256.
                             AddLog(string.Format("设备准备中 {0:F2}% ...", progress),true);
 
@@ -1075,7 +1075,7 @@ namespace BraroRia
         {
             // The LSC flow blocks while it waits on exposure, so it runs off the UI thread. Being
             // a background thread, it ends when the window closes.
-            LSC_Thread = new Thread(Nori_Xvision_LSC_Run_OperationAsync);
+            LSC_Thread = new Thread(Nori_Xvision_LSC_Run_Operation);
             LSC_Thread.SetApartmentState(ApartmentState.STA);
             LSC_Thread.IsBackground = true;
             LSC_Thread.Start();
@@ -1121,7 +1121,7 @@ namespace BraroRia
         /// <summary>
         /// LSC流程
         /// </summary>
-        public void Nori_Xvision_LSC_Run_OperationAsync()
+        public void Nori_Xvision_LSC_Run_Operation()
         {
             // 切到 UI 线程,初始化界面
             Speedy.Delegate_UI_Thread_Updates(this.Dispatcher, () =>
@@ -1144,7 +1144,7 @@ namespace BraroRia
                 {
                     // Saves the log text so progress lines written with IS_Clear keep it as a
                     // prefix.
-                    TextBlock_ = LogTextBox.Text;
+                    Log_Prefix = LogTextBox.Text;
                 });
                 this.Cur_Dev_Index = data[0];
             }
@@ -1157,7 +1157,7 @@ namespace BraroRia
 
             Device_FW_Data_IC9910 = null;
             Cur_DeviceNum = 0;
-            Matc_Count = 0;
+            Match_Count = 0;
             Nori_ret = Nori_Xvision_Init(0x101, ref Cur_DeviceNum);                                 //LIBUSB初始化
             AddLog(string.Format("Device Number {0}", Cur_DeviceNum));
             if (Nori_ret == 0)
@@ -1214,7 +1214,7 @@ namespace BraroRia
                             IS_flowing = true;
                             IS_LSC_Done = false;
                             Max_Count = 0;
-                            Matc_Count++;
+                            Match_Count++;
                             Nori_ret |= Nori_Xvision_Video_Streaming_Operation(Cur_Dev_Index, true, Preview_Info);
                             if (Nori_ret != 0)
                             {
@@ -1284,9 +1284,9 @@ namespace BraroRia
                         }
                     }
 
-                    // Matc_Count counts modes that found a YUY2 format. With none, the device is
+                    // Match_Count counts modes that found a YUY2 format. With none, the device is
                     // neither reset nor watched.
-                    if (Matc_Count != 0)
+                    if (Match_Count != 0)
                     {
                         // The watcher starts before the reset so the device's reappearance after
                         // the restart is not missed.
@@ -1330,11 +1330,11 @@ namespace BraroRia
             UInt32 Nori_ret = 0;
 
             // Manual exposure with shutter 10000 is applied only on the first callback of the
-            // whole run. Y_meet is never reset, so later modes start from whatever shutter the
-            // previous mode left behind.
-            if (!Y_meet)
+            // whole run. Manual_Exposure_Set is never reset, so later modes start from whatever
+            // shutter the previous mode left behind.
+            if (!Manual_Exposure_Set)
             {
-                Y_meet = true;
+                Manual_Exposure_Set = true;
                 Nori_ret|=Nori_Xvision_SetCameraTerminalControl(Dev_Index, tagCameraControlProperty.CameraControl_Exposure, 0, 2);
                 Nori_ret |= Nori_Xvision_SetSensorShutter(Dev_Index, 10000);                            //手动曝光1次
                 Console.WriteLine("手动曝光一次 Nori_ret =  {0}", Nori_ret);
@@ -1357,13 +1357,13 @@ namespace BraroRia
                         Frame_Buffer = new byte[DataSize];
                     }
                     GCHandle handle = GCHandle.Alloc(Frame_Buffer, GCHandleType.Pinned);
-                    IntPtr fram = handle.AddrOfPinnedObject();
+                    IntPtr frame = handle.AddrOfPinnedObject();
 
                     UInt32 Black_Level = 0;
                     SENSOR_RAW_INFO SensorRawInfo = new SENSOR_RAW_INFO();
                     Nori_ret |= Nori_Xvision_GetSensorRawInfo(Dev_Index, ref SensorRawInfo);                //获取Sensor 通道模式
                     Nori_ret |= Nori_Xvision_Read_ISP_Register32(Dev_Index, 0x9001a6a4, ref Black_Level);   //获取黑电平
-                    Nori_Xvision_RawToBGR24(pdata, (UInt32)width, (UInt32)height,fram, SensorRawInfo, (Black_Level / 4));
+                    Nori_Xvision_RawToBGR24(pdata, (UInt32)width, (UInt32)height,frame, SensorRawInfo, (Black_Level / 4));
 
                     handle.Free(); // 释放内存
                     UInt32 pValue = 0;
