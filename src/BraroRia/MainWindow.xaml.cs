@@ -607,9 +607,8 @@ namespace BraroRia
                             UInt16 width = (UInt16)((flash_data[j + 17] << 8) | flash_data[j + 18]);
                             UInt16 height = (UInt16)((flash_data[j + 19] << 8) | flash_data[j + 20]);
 
-                            // wh has Pack_Num rows, one per possible mode value, and wh.Length / 2
-                            // equals Pack_Num.
-                            if (P_SensorMode >= wh.Length / 2)
+                            // wh has Pack_Num rows, one per possible mode value.
+                            if (P_SensorMode >= Pack_Num)
                             {
                                 MessageBox.Show("Mode索引有误", "错误");
                             }
@@ -620,15 +619,9 @@ namespace BraroRia
                                 {
                                     modeList.Add(P_SensorMode);
                                 }
-                                // Keeps the largest area per mode. Because the comparison is
-                                // strict, an equal area from a later entry replaces the earlier
-                                // one.
-                                if (wh[P_SensorMode, 0] * wh[P_SensorMode, 1] > width * height) //同质mode取最大值
-                                {
-                                    wh[P_SensorMode, 0] = wh[P_SensorMode, 0];
-                                    wh[P_SensorMode, 1] = wh[P_SensorMode, 1];
-                                }
-                                else
+                                // Keeps the largest area per mode. An equal area from a later
+                                // entry replaces the earlier one.
+                                if (wh[P_SensorMode, 0] * wh[P_SensorMode, 1] <= width * height) //同质mode取最大值
                                 {
                                     wh[P_SensorMode, 0] = width;
                                     wh[P_SensorMode, 1] = height;
@@ -702,7 +695,7 @@ namespace BraroRia
                             UInt16 width  = (UInt16)(flash_data[j + FLASH_OFFSET_AD + FLASH_LEN] | (flash_data[j+(FLASH_OFFSET_AD+1) +FLASH_LEN] << 8));
                             UInt16 height = (UInt16)(flash_data[j + (FLASH_OFFSET_AD+2) + FLASH_LEN] | (flash_data[j + (FLASH_OFFSET_AD+3) + FLASH_LEN] << 8));
 
-                            if (P_SensorMode >= wh.Length / 2)
+                            if (P_SensorMode >= Pack_Num)
                             {
                                 MessageBox.Show("Mode索引有误", "错误");
                             }
@@ -713,12 +706,7 @@ namespace BraroRia
                                 {
                                     modeList.Add(P_SensorMode);
                                 }
-                                if (wh[P_SensorMode, 0] * wh[P_SensorMode, 1] > width * height) //同质mode取最大值
-                                {
-                                    wh[P_SensorMode, 0] = wh[P_SensorMode, 0];
-                                    wh[P_SensorMode, 1] = wh[P_SensorMode, 1];
-                                }
-                                else
+                                if (wh[P_SensorMode, 0] * wh[P_SensorMode, 1] <= width * height) //同质mode取最大值
                                 {
                                     wh[P_SensorMode, 0] = width;
                                     wh[P_SensorMode, 1] = height;
