@@ -295,7 +295,7 @@ namespace BraroRia
                     Console.WriteLine("ret = {0} timeoutMs = {1}", ret, Delay);
                     if (ret == 0x00)
                     {
-                        Preview_Buffer = (FRAME_BUFFER_OUT)Marshal.PtrToStructure(pdata, typeof(FRAME_BUFFER_OUT));
+                        Preview_Buffer = Marshal.PtrToStructure<FRAME_BUFFER_OUT>(pdata);
                         // Each frame that is not kept is freed inside the loop. The kept frame is
                         // freed after its bytes are copied out.
                         if (Preview_Buffer.u_FrameNum >= 50) // 前50帧可能有问题，丢弃
@@ -441,7 +441,7 @@ namespace BraroRia
             // Firmware type is a big-endian 32-bit value in bytes 600..603 of flash piece 9.
             // Example: bytes 80 08 60 62 give 0x80086062, the value checked in
             // Nori_Xvision_Read_Modes_General.
-            UInt32 FW_Type = (((UInt32)(flash_data[600] & 0xFF)) << 24) | (((UInt32)(flash_data[601] & 0xFF)) << 16) | (((UInt32)(flash_data[602] & 0xFF)) << 8) | (((UInt32)(flash_data[603] & 0xFF)));
+            UInt32 FW_Type = (UInt32)(flash_data[600] << 24 | flash_data[601] << 16 | flash_data[602] << 8 | flash_data[603]);
 
             return FW_Type;
         }
@@ -488,7 +488,7 @@ namespace BraroRia
                             }
 
                             // Example: after piece 127 the progress is 128 / 256 * 100 = 50.00%.
-                            float progress = (float)(addr+1)/ (float)(FLASH_LENGTH_IC9910 / FLASH_LENGTH) *100 ;
+                            float progress = (float)(addr + 1) / (FLASH_LENGTH_IC9910 / FLASH_LENGTH) * 100;
                             Console.WriteLine("{0}",progress);
                             // IS_Clear rebuilds the log from the saved Log_Prefix text, so the log
                             // shows one progress line instead of 256.
@@ -593,7 +593,7 @@ namespace BraroRia
                     Offset_Nbt = 26;                                                                    // mode[3][0]/mode[3][1]偏移量  |跨度16x26
                     // floor(512 / 26) = 19 entries of 26 bytes, starting at byte 768 of flash
                     // piece 48.
-                    Pack_Num = (UInt32)Math.Floor(0x200 / (double)Offset_Nbt);
+                    Pack_Num = 0x200 / Offset_Nbt;
                     //Offset_Nbt:mode[3][3]/mode[3][4]偏移量
                     {
                         List<byte> modeList = new List<byte>();
@@ -936,7 +936,7 @@ namespace BraroRia
                 if (name != null)
                 {
                     Console.WriteLine("相机插入: " + name);
-                    AddLog(("相机插入: " + name));
+                    AddLog("相机插入: " + name);
                     new Thread(() =>   //异步执行操作
                     {
                         UInt32 Nori_ret = 0;
@@ -1351,7 +1351,7 @@ namespace BraroRia
                     SENSOR_RAW_INFO SensorRawInfo = new SENSOR_RAW_INFO();
                     Nori_ret |= Nori_Xvision_GetSensorRawInfo(Dev_Index, ref SensorRawInfo);                //获取Sensor 通道模式
                     Nori_ret |= Nori_Xvision_Read_ISP_Register32(Dev_Index, 0x9001a6a4, ref Black_Level);   //获取黑电平
-                    Nori_Xvision_RawToBGR24(pdata, (UInt32)width, (UInt32)height,frame, SensorRawInfo, (Black_Level / 4));
+                    Nori_Xvision_RawToBGR24(pdata, (UInt32)width, (UInt32)height,frame, SensorRawInfo, Black_Level / 4);
 
                     handle.Free(); // 释放内存
                     UInt32 pValue = 0;
@@ -1362,7 +1362,7 @@ namespace BraroRia
                     // frames just refresh the preview.
                     if (Yvalue < 700 && Yvalue > 400)
                     {
-                        if (IS_flowing == true) 
+                        if (IS_flowing)
                         {
                             // The raw frame in pdata is handed to the LSC calculation only while
                             // the callback runs.
